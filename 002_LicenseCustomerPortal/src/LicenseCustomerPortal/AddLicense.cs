@@ -12,6 +12,14 @@ namespace LicenseCustomerPortal
 {
     public class AddLicense : IPlugin
     {
+        private readonly string unsecureConfig;
+
+        // CRM passes the step's configuration: a non-empty unsecure configuration is the service address.
+        public AddLicense(string unsecureConfig, string secureConfig)
+        {
+            this.unsecureConfig = unsecureConfig;
+        }
+
         public void Execute(IServiceProvider serviceProvider)
         {
             string product = "";
@@ -115,7 +123,7 @@ namespace LicenseCustomerPortal
                                     crmzoneid = Convert.ToString(retrieveDataCol[0].Attributes["new_tempdata"]);
                                 }
                                 product = tempLicensekey;
-                                EndpointAddress address = new EndpointAddress("https://license.example/DCRMPluginLicense.svc");
+                                EndpointAddress address = new EndpointAddress(string.IsNullOrEmpty(unsecureConfig) ? "https://license.example/DCRMPluginLicense.svc" : unsecureConfig);
                                 HttpsTransportBindingElement elem = new HttpsTransportBindingElement();
                                 elem.KeepAliveEnabled = false;
                                 CustomBinding binding = new System.ServiceModel.Channels.CustomBinding(new BindingElement[] { elem });

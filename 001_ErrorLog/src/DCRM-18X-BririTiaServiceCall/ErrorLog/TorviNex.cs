@@ -10,6 +10,14 @@ namespace Microsoft.Crm.Sdk.Samples
 {
     public class TorviNex : IPlugin
     {
+        private readonly string unsecureConfig;
+
+        // CRM passes the step's configuration: a non-empty unsecure configuration is the service address.
+        public TorviNex(string unsecureConfig, string secureConfig)
+        {
+            this.unsecureConfig = unsecureConfig;
+        }
+
         public void Execute(IServiceProvider serviceProvider)
         {
 
@@ -77,7 +85,7 @@ namespace Microsoft.Crm.Sdk.Samples
                     ChannelFactory<DCRMErrorLogIService> channelFactory = null;
                     DCRMErrorLogIService proxy = null;
 
-                    EndpointAddress address = new EndpointAddress("http://errorlog.example/DCRMErrorLogService.svc");
+                    EndpointAddress address = new EndpointAddress(string.IsNullOrEmpty(unsecureConfig) ? "http://errorlog.example/DCRMErrorLogService.svc" : unsecureConfig);
                     HttpTransportBindingElement bindingElements = new HttpTransportBindingElement();
                     bindingElements.KeepAliveEnabled = false;
                     CustomBinding binding = new CustomBinding(bindingElements);

@@ -16,6 +16,14 @@ namespace PortalPlugin
 {
     public class PortalPlugin : IPlugin
     {
+        private readonly string unsecureConfig;
+
+        // CRM passes the step's configuration: a non-empty unsecure configuration is the service address.
+        public PortalPlugin(string unsecureConfig, string secureConfig)
+        {
+            this.unsecureConfig = unsecureConfig;
+        }
+
         public void Execute(IServiceProvider serviceProvider)
         {
             ITracingService tracingService = (ITracingService)serviceProvider.GetService(typeof(ITracingService));
@@ -176,7 +184,7 @@ namespace PortalPlugin
                         
                         try
                         {
-                            string serviceUrl = "https://customerportal-service.example/Service1.svc/getforgotemaildata";                            
+                            string serviceUrl = string.IsNullOrEmpty(unsecureConfig) ? "https://customerportal-service.example/Service1.svc/getforgotemaildata" : unsecureConfig;                            
                             var objRequest = ((HttpWebRequest)WebRequest.Create(new Uri(serviceUrl)));
                             objRequest.Accept = "application/json";
                             objRequest.ContentType = "application/json";
@@ -193,6 +201,7 @@ namespace PortalPlugin
                             Stream objStream = webResponse.GetResponseStream();
                             StreamReader objReader = new StreamReader(objStream);
                             forgotpwdlink = objReader.ReadToEnd();
+                            webResponse.Close();
 
                             forgotpwdlink = forgotpwdlink.Contains("\"") ? forgotpwdlink.Replace("\"", "") : forgotpwdlink;
                         }

@@ -13,6 +13,14 @@ namespace LicenseCustomerPortal
 {
     public class GetLicenseKey : IPlugin
     {
+        private readonly string unsecureConfig;
+
+        // CRM passes the step's configuration: a non-empty unsecure configuration is the service address.
+        public GetLicenseKey(string unsecureConfig, string secureConfig)
+        {
+            this.unsecureConfig = unsecureConfig;
+        }
+
 
         public void Execute(IServiceProvider serviceProvider)
         {
@@ -122,7 +130,7 @@ namespace LicenseCustomerPortal
 
 
                             //Create connection to licensing for new key
-                            EndpointAddress address = new EndpointAddress("http://licensing.example/DCRMPluginLicense.svc");
+                            EndpointAddress address = new EndpointAddress(string.IsNullOrEmpty(unsecureConfig) ? "http://licensing.example/DCRMPluginLicense.svc" : unsecureConfig);
 
 
                             HttpTransportBindingElement httpTransport = new HttpTransportBindingElement();
