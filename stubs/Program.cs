@@ -9,7 +9,6 @@ namespace Stubs
     public static class Program
     {
         public const string ErrorLogAddress = "http://127.0.0.1:8701/DCRMErrorLogService.svc";
-        public const string LicenseAddress = "http://127.0.0.1:8702/DCRMPluginLicense.svc";
         public const string LicenseHttpsAddress = "https://localhost:8703/DCRMPluginLicense.svc";
         public const string CustomerPortalAddress = "http://127.0.0.1:8704/Service1.svc/getforgotemaildata";
 
@@ -22,7 +21,6 @@ namespace Stubs
                 if (started)
                     return;
                 Host(typeof(ErrorLogService), typeof(DCRMErrorLogIService), new HttpTransportBindingElement(), ErrorLogAddress);
-                Host(typeof(LicenseService), typeof(DCRMPluginLicenseIService), new HttpTransportBindingElement(), LicenseAddress);
                 Host(typeof(LicenseService), typeof(DCRMPluginLicenseIService), new HttpsTransportBindingElement(), LicenseHttpsAddress);
                 CustomerPortalService.Start("http://127.0.0.1:8704/Service1.svc/");
                 started = true;
@@ -41,7 +39,7 @@ namespace Stubs
         {
             Start();
             Console.WriteLine("error log service:       " + ErrorLogAddress);
-            Console.WriteLine("licence service:         " + LicenseAddress + " and " + LicenseHttpsAddress);
+            Console.WriteLine("licence service:         " + LicenseHttpsAddress);
             Console.WriteLine("customer portal service: " + CustomerPortalAddress);
             Console.WriteLine("Ctrl+C stops them.");
             Thread.Sleep(Timeout.Infinite);

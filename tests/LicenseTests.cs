@@ -56,7 +56,7 @@ namespace Plugins.Tests
             host.Organization.Written.Clear();
 
             var context = Step.Context("new_GetLicenseKey", target);
-            host.Execute(typeof(GetLicenseKey), Program.LicenseAddress, context);
+            host.Execute(typeof(GetLicenseKey), Program.LicenseHttpsAddress, context);
 
             Assert.Equal(new[] { "Maria", "Lind", email, "contoso.example", "portal-sku", "trial", "GMT Standard Time" }, Request(email));
             Assert.Equal("False,False,False,,,,This licence server stand-in issues no trial licence for portal-sku on contoso.example.,portal-sku", context.OutputParameters["UserResponse"]);
@@ -67,7 +67,7 @@ namespace Plugins.Tests
         public void GetLicenseKeyWithoutUserSettingsAnswersTheErrorAndTheSection()
         {
             var context = Step.Context("new_GetLicenseKey", new EntityReference("new_briritiauserdata", AddUserData("no.settings@contoso.example")));
-            host.Execute(typeof(GetLicenseKey), Program.LicenseAddress, context);
+            host.Execute(typeof(GetLicenseKey), Program.LicenseHttpsAddress, context);
 
             string response = (string)context.OutputParameters["UserResponse"];
             Assert.StartsWith("False,,,,,,", response);
@@ -120,7 +120,7 @@ namespace Plugins.Tests
         public void TheClientReachesTheLicenceService()
         {
             Program.Start();
-            var client = new DCRMPluginLicenseIServiceClient(new CustomBinding(new HttpTransportBindingElement()), new EndpointAddress(Program.LicenseAddress));
+            var client = new DCRMPluginLicenseIServiceClient(new CustomBinding(new HttpsTransportBindingElement()), new EndpointAddress(Program.LicenseHttpsAddress));
 
             string trial = client.GetLicenseKey("Maria", "Lind", "client@contoso.example", "contoso.example", "client-sku", "trial", "GMT Standard Time");
             string added = client.AddPluginLicenseKey("encrypted-data", "CLIENT-KEY", "GMT Standard Time");

@@ -72,5 +72,20 @@ namespace Plugins.Tests
 
             Assert.All(AssertEmailsSent(), email => Assert.False(email.Contains("from")));
         }
+
+        // The portal stand-in answers 404 here: the step fails, and no contact loses its password or gets a mail.
+        [Theory]
+        [InlineData(typeof(PortalPlugin.PortalPlugin))]
+        [InlineData(typeof(PortalPlugin.PortalPluginUpdate))]
+        public void APortalServiceFailureFailsTheStepAndKeepsThePasswords(Type plugin)
+        {
+            var context = Step.Context("Update", new Entity("new_contactlisting", listing) { ["new_contactlistingid"] = listing.ToString() });
+            context.OutputParameters["id"] = listing.ToString();
+
+            Assert.Throws<InvalidPluginExecutionException>(() => host.Execute(plugin, Program.CustomerPortalAddress.Replace("getforgotemaildata", "missing"), context));
+
+            Assert.Equal("pw-anna", host.Organization.Records[anna]["new_password"]);
+            Assert.DoesNotContain(host.Organization.Records.Values, r => r.LogicalName == "email");
+        }
     }
 }

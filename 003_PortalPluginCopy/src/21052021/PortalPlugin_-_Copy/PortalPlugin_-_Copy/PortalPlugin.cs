@@ -207,7 +207,7 @@ namespace PortalPlugin
                         }
                         catch (Exception)
                         {
-                            forgotpwdlink = "";
+                            throw;
                         }
                         
                         Entity objContact = service.Retrieve("contact", contactId, new ColumnSet(new string[] { "new_password" }));

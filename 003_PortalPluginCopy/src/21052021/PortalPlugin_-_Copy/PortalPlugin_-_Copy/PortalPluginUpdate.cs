@@ -200,7 +200,7 @@ namespace PortalPlugin
                         }
                         catch (Exception)
                         {
-                            forgotpwdlink = "";
+                            throw;
                         }
                         
                         Entity objContact = service.Retrieve("contact", contactId, new ColumnSet(new string[] { "new_password" }));

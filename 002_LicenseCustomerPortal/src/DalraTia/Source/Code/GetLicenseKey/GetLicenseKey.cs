@@ -130,10 +130,10 @@ namespace LicenseCustomerPortal
 
 
                             //Create connection to licensing for new key
-                            EndpointAddress address = new EndpointAddress(string.IsNullOrEmpty(unsecureConfig) ? "http://licensing.example/DCRMPluginLicense.svc" : unsecureConfig);
+                            EndpointAddress address = new EndpointAddress(string.IsNullOrEmpty(unsecureConfig) ? "https://licensing.example/DCRMPluginLicense.svc" : unsecureConfig);
 
 
-                            HttpTransportBindingElement httpTransport = new HttpTransportBindingElement();
+                            HttpsTransportBindingElement httpTransport = new HttpsTransportBindingElement();
                             httpTransport.KeepAliveEnabled = false;
                             CustomBinding binding = new CustomBinding(new BindingElement[] { httpTransport });
 
