@@ -38,11 +38,11 @@ namespace PortalPlugin
 
                     System.Console.WriteLine("Salesorder");
 
-                    Guid ContactId;
+                    Guid ContactListingId;
 
                     try
                     {
-                        ContactId = new Guid(context.OutputParameters["id"].ToString());
+                        ContactListingId = new Guid(context.OutputParameters["id"].ToString());
                     }
                     catch (Exception exception)
                     {
@@ -51,7 +51,7 @@ namespace PortalPlugin
 
                     }
 
-                    Entity objCL = service.Retrieve("new_contactlisting", ContactId, new ColumnSet("new_listofselectedcontacts", "new_contactlistingid"));
+                    Entity objCL = service.Retrieve("new_contactlisting", ContactListingId, new ColumnSet("new_listofselectedcontacts", "new_contactlistingid"));
                     Object strListOfSelectedContacts = objCL.Attributes["new_listofselectedcontacts"];
                  
                     string[] arrOfSelectedContacts = strListOfSelectedContacts.ToString().Split(',');
@@ -107,7 +107,7 @@ namespace PortalPlugin
                         var password = string.Empty;
                         var forgotpwdlink = string.Empty;
                         
-                        var userIdx = context.UserId;
+                        var userId = context.UserId;
 
                         Guid contactId = Guid.Parse(selectedcontacts.ToString());
                           
@@ -164,9 +164,9 @@ namespace PortalPlugin
 
                         DataCollection<Entity> ent = service.RetrieveMultiple(queryExp).Entities;
 
-                        Entity[] to = new Entity[1];
-                        to[0] = new Entity("activityparty");
-                        to[0]["partyid"] = new EntityReference("systemuser", userIdx);
+                        Entity[] sender = new Entity[1];
+                        sender[0] = new Entity("activityparty");
+                        sender[0]["partyid"] = new EntityReference("systemuser", userId);
 
                         Entity[] receipients = new Entity[1];
                         receipients[0] = new Entity("activityparty");
@@ -229,7 +229,7 @@ namespace PortalPlugin
                                  "",
 
                             ["to"] = receipients,
-                            ["from"] = to,
+                            ["from"] = sender,
                             ["actualdurationminutes"] = 1,
                         };
                         var emailId = service.Create(emailContent);

@@ -39,11 +39,11 @@ namespace PortalPlugin
 
                     System.Console.WriteLine("Salesorder");
 
-                    Guid ContactId;
+                    Guid ContactListingId;
 
                     try
                     {
-                        ContactId = new Guid(entity.Attributes["new_contactlistingid"].ToString());
+                        ContactListingId = new Guid(entity.Attributes["new_contactlistingid"].ToString());
                     }
                     catch (Exception exception)
                     {
@@ -52,7 +52,7 @@ namespace PortalPlugin
 
                     }
 
-                    Entity objCL = service.Retrieve("new_contactlisting", ContactId, new ColumnSet("new_listofselectedcontacts", "new_contactlistingid"));
+                    Entity objCL = service.Retrieve("new_contactlisting", ContactListingId, new ColumnSet("new_listofselectedcontacts", "new_contactlistingid"));
                     Object strListOfSelectedContacts = objCL.Attributes["new_listofselectedcontacts"];
 
                     string[] arrOfSelectedContacts = strListOfSelectedContacts.ToString().Split(',');
@@ -101,7 +101,7 @@ namespace PortalPlugin
                         var username = string.Empty;
                         var password = string.Empty;
                         var forgotpwdlink = string.Empty;
-                        var userIdx = context.UserId;
+                        var userId = context.UserId;
 
                         Guid contactId = Guid.Parse(selectedcontacts.ToString());
 
@@ -157,9 +157,9 @@ namespace PortalPlugin
                         };
 
                         DataCollection<Entity> ent = service.RetrieveMultiple(queryExp).Entities;
-                        Entity[] to = new Entity[1];
-                        to[0] = new Entity("activityparty");
-                        to[0]["partyid"] = new EntityReference("systemuser", userIdx);
+                        Entity[] sender = new Entity[1];
+                        sender[0] = new Entity("activityparty");
+                        sender[0]["partyid"] = new EntityReference("systemuser", userId);
 
                         Entity[] receipients = new Entity[1];
                         receipients[0] = new Entity("activityparty");
