@@ -53,9 +53,7 @@ namespace PortalPlugin
                     }
 
                     Entity objCL = service.Retrieve("new_contactlisting", ContactListingId, new ColumnSet("new_listofselectedcontacts", "new_contactlistingid"));
-                    Object strListOfSelectedContacts = objCL.Attributes["new_listofselectedcontacts"];
-
-                    string[] arrOfSelectedContacts = strListOfSelectedContacts.ToString().Split(',');
+                    string[] arrOfSelectedContacts = objCL.Attributes["new_listofselectedcontacts"].ToString().Split(',');
                     string Framework = "";
                     if (arrOfSelectedContacts.Length > 0)
                     {
@@ -97,13 +95,12 @@ namespace PortalPlugin
                     }
                     for (int i = 0; i < arrOfSelectedContacts.Length - 1; i++)
                     {
-                        var selectedcontacts = arrOfSelectedContacts[i];
                         var username = string.Empty;
                         var password = string.Empty;
                         var forgotpwdlink = string.Empty;
                         var userId = context.UserId;
 
-                        Guid contactId = Guid.Parse(selectedcontacts.ToString());
+                        Guid contactId = Guid.Parse(arrOfSelectedContacts[i]);
 
                         Entity tEnt = service.Retrieve("contact", contactId, new ColumnSet(new string[] { "firstname", "lastname", "new_username", "new_password" }));
                         string OwnerUserName = string.Empty;
@@ -184,9 +181,8 @@ namespace PortalPlugin
                             objRequest.Method = "POST";
                             objRequest.KeepAlive = false;
                             
-                            var json = userData;
                             ASCIIEncoding encoding = new ASCIIEncoding();
-                            byte[] data = encoding.GetBytes(json);
+                            byte[] data = encoding.GetBytes(userData);
                             Stream stream = objRequest.GetRequestStream();
                             stream.Write(data, 0, data.Length);
                             stream.Close();
@@ -231,7 +227,7 @@ namespace PortalPlugin
                             IssueSend = true,
                             TrackingToken = "",
                         };
-                        var emailResp = (SendEmailResponse)service.Execute(email);
+                        service.Execute(email);
                         
                     }
                 }
